@@ -121,7 +121,7 @@ namespace valmetra.Standard.Api.Client
             return null;
         }
 
-        public async Task<string> Search(FilterStructs.SearchJob searchJob)
+        public async Task<string> Search(SearchJob searchJob)
         {
             var req = GetRequest("api/search", HttpMethod.Post, new StringContent(searchJob.ToJson(), Encoding.UTF8, "application/json"));
             var response = await _client.SendAsync(await req);
@@ -897,7 +897,7 @@ namespace valmetra.Standard.Api.Client
 
         public async Task<int> CountEMailVorlagenAsync(Filter filter)
         {
-            var req = await GetRequest("api/EMailVorlagen/query", HttpMethod.Post, ToStringContent(filter));
+            var req = await GetRequest("api/EMailVorlagen/count", HttpMethod.Post, ToStringContent(filter));
             var res = await _client.SendAsync(req);
             if (res.IsSuccessStatusCode)
             {
@@ -1259,8 +1259,9 @@ namespace valmetra.Standard.Api.Client
                 {
                     content.Add(new StreamContent(memStream), filename, filename);
                     var request = await GetRequest($"api/file?type={type}&codeOrId={codeOrId}", HttpMethod.Post, content);
+                    var response = await _client.SendAsync(request);
+                    return response.IsSuccessStatusCode;
                 }
-                return true;
             }
         }
 

@@ -28,7 +28,11 @@ namespace valmetra.Standard.Api.Client
             {
                 message = message + " (" + ApiExceptionInfo.ExceptionMessage + ")";
             }
+            _message = message;
         }
+
+        private readonly string _message;
+        public override string Message => _message;
 
 
 
