@@ -44,6 +44,7 @@ namespace valmetra.Standard.Api.Server
             var server = new StandInServer(JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json"))));
             app.Use(server.CheckToken);
             server.MapCore(app);
+            server.MapRecords(app);
             return app;
         }
 
@@ -198,12 +199,7 @@ namespace valmetra.Standard.Api.Server
                 }
             });
             app.MapGet("api/" + route + "/{key}", (HttpContext ctx, string key) =>
-            {
-                lock (_lock)
-                {
-                    return Items(ctx, route).TryGetValue(key, out var item) ? Json(item) : Results.NotFound();
-                }
-            });
+                Locked(() => Items(ctx, route).TryGetValue(key, out var item) ? Json(item) : Results.NotFound()));
             app.MapDelete("api/" + route + "/{key}", (HttpContext ctx, string key) => Delete(ctx, route, key));
             app.MapPost("api/" + route + "/query", (HttpContext ctx) => Query(ctx, route, items => Json(items)));
             app.MapPost("api/" + route + "/count", (HttpContext ctx) => Query(ctx, route, items => Json(items.Count)));
@@ -230,18 +226,12 @@ namespace valmetra.Standard.Api.Server
 
         private IResult Delete(HttpContext ctx, string route, string key)
         {
-            lock (_lock)
-            {
-                return Items(ctx, route).Remove(key) ? Results.Ok() : Results.NotFound();
-            }
+            return Locked(() => Items(ctx, route).Remove(key) ? Results.Ok() : Results.NotFound());
         }
 
         private IResult Query(HttpContext ctx, string route, Func<List<JObject>, IResult> answer)
         {
-            lock (_lock)
-            {
-                return answer(Items(ctx, route).Values.ToList());
-            }
+            return Locked(() => answer(Items(ctx, route).Values.ToList()));
         }
 
         /// <summary>
@@ -261,6 +251,14 @@ namespace valmetra.Standard.Api.Server
         #endregion
 
         #region Helpers
+
+        private IResult Locked(Func<IResult> answer)
+        {
+            lock (_lock)
+            {
+                return answer();
+            }
+        }
 
         private static int MandantOf(HttpContext ctx)
         {
