@@ -45,6 +45,7 @@ namespace valmetra.Standard.Api.Server
             app.Use(server.CheckToken);
             server.MapCore(app);
             server.MapRecords(app);
+            server.MapContent(app);
             return app;
         }
 
@@ -265,10 +266,15 @@ namespace valmetra.Standard.Api.Server
             return int.TryParse(ctx.Request.Headers["MandantenCode"], out var mandant) ? mandant : 1;
         }
 
-        private static async Task<JObject> Body(HttpContext ctx)
+        private static async Task<string> Text(HttpContext ctx)
         {
             using var reader = new StreamReader(ctx.Request.Body);
-            return JObject.Parse(await reader.ReadToEndAsync());
+            return await reader.ReadToEndAsync();
+        }
+
+        private static async Task<JObject> Body(HttpContext ctx)
+        {
+            return JObject.Parse(await Text(ctx));
         }
 
         private static string Str(JObject obj, string name)
@@ -276,9 +282,9 @@ namespace valmetra.Standard.Api.Server
             return obj.GetValue(name, StringComparison.OrdinalIgnoreCase)?.ToString();
         }
 
-        private static IResult Json(object value)
+        private static IResult Json(object value, int statusCode = StatusCodes.Status200OK)
         {
-            return Results.Content(JsonConvert.SerializeObject(value), "application/json");
+            return Results.Content(JsonConvert.SerializeObject(value), "application/json", statusCode: statusCode);
         }
 
         #endregion
