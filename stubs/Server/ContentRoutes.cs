@@ -13,12 +13,10 @@ namespace valmetra.Standard.Api.Server
 
             app.MapPost("api/file", async Task<IResult> (HttpContext ctx, string type, string codeOrId) =>
             {
-                var file = (await ctx.Request.ReadFormAsync()).Files[0];
-                using var data = new MemoryStream();
-                await file.CopyToAsync(data);
+                var file = await UploadedFile(ctx);
                 return Locked(() =>
                 {
-                    Items(ctx, "file")[type + "/" + codeOrId] = new JObject { ["Name"] = file.FileName, ["Data"] = data.ToArray() };
+                    Items(ctx, "file")[type + "/" + codeOrId] = file;
                     return Results.Ok();
                 });
             });
@@ -92,13 +90,12 @@ namespace valmetra.Standard.Api.Server
 
             app.MapPost("api/File/wikiinline", async Task<IResult> (HttpContext ctx, string beitragId) =>
             {
-                var file = (await ctx.Request.ReadFormAsync()).Files[0];
-                using var data = new MemoryStream();
-                await file.CopyToAsync(data);
+                var image = await UploadedFile(ctx);
+                image["BeitragId"] = beitragId;
                 var id = Guid.NewGuid().ToString();
                 lock (_lock)
                 {
-                    Items(ctx, "wiki/image")[id] = new JObject { ["BeitragId"] = beitragId, ["Data"] = data.ToArray() };
+                    Items(ctx, "wiki/image")[id] = image;
                 }
                 return Json(new { link = $"{ctx.Request.Scheme}://{ctx.Request.Host}/api/wikiview/image/{id}" });
             });
@@ -106,6 +103,17 @@ namespace valmetra.Standard.Api.Server
                 Items(ctx, "wiki/image").TryGetValue(id, out var image)
                     ? Results.File((byte[])image["Data"], "application/octet-stream")
                     : Results.NotFound()));
+        }
+
+        /// <summary>
+        /// The first file of the request's form, as { Name, Data }.
+        /// </summary>
+        private static async Task<JObject> UploadedFile(HttpContext ctx)
+        {
+            var file = (await ctx.Request.ReadFormAsync()).Files[0];
+            using var data = new MemoryStream();
+            await file.CopyToAsync(data);
+            return new JObject { ["Name"] = file.FileName, ["Data"] = data.ToArray() };
         }
 
         private IResult ChangeBeitrag(HttpContext ctx, string id, Action<JObject> change)
