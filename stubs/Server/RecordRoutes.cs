@@ -79,8 +79,8 @@ namespace valmetra.Standard.Api.Server
             {
                 var text = Str(await Body(ctx), "SearchText") ?? "";
                 var prefix = MandantOf(ctx) + "/";
-                return Locked(() => Json(_collections.Where(c => c.Key.StartsWith(prefix))
-                    .SelectMany(c => c.Value.Values)
+                return Locked(() => Json(_recordRoutes.Select(route => prefix + route).Where(_collections.ContainsKey)
+                    .SelectMany(name => _collections[name].Values)
                     .Where(item => item.ToString(Newtonsoft.Json.Formatting.None).Contains(text, StringComparison.OrdinalIgnoreCase))));
             });
             app.MapGet("api/lookup", (string lookupType) => _seed["lookups"][lookupType] is JToken list ? Json(list) : Results.NotFound());

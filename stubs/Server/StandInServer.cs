@@ -25,6 +25,8 @@ namespace valmetra.Standard.Api.Server
         private readonly Dictionary<string, DateTime> _tokenExpiries = new Dictionary<string, DateTime>();
         // "Mandant/route" -> key -> stored item.
         private readonly Dictionary<string, Dictionary<string, JObject>> _collections = new Dictionary<string, Dictionary<string, JObject>>();
+        // The routes of the record collections that MapCollection serves; search looks only in these.
+        private readonly HashSet<string> _recordRoutes = new HashSet<string>();
 
         private StandInServer(JObject seed)
         {
@@ -183,6 +185,7 @@ namespace valmetra.Standard.Api.Server
         /// </summary>
         private void MapCollection(WebApplication app, string route, string keyName, Func<Dictionary<string, JObject>, JToken> newKey)
         {
+            _recordRoutes.Add(route.ToLowerInvariant());
             app.MapPost("api/" + route, async Task<IResult> (HttpContext ctx) => Insert(ctx, route, keyName, newKey, await Body(ctx)));
             app.MapPut("api/" + route, async (HttpContext ctx) =>
             {
