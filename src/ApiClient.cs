@@ -94,9 +94,11 @@ namespace valmetra.Standard.Api.Client
             // Every request, including login and uploads, is limited to 30 seconds.
             _client.Timeout = new TimeSpan(0, 0, 0, 30);
         }
-        internal ApiClient()
+        internal ApiClient(string url)
         {
-
+            Url = url.TrimEnd('/');
+            _client = new HttpClient() { BaseAddress = new Uri(Url) };
+            _client.Timeout = new TimeSpan(0, 0, 0, 30);
         }
 
 
@@ -578,7 +580,7 @@ namespace valmetra.Standard.Api.Client
                 jsonBody: JsonConvert.SerializeObject(lieferschein),
                 queryParams: new[]
                 {
-                    $"positionsArt={art}&artikelCode={artikelCode}&anzahl={anzahl}"
+                    $"positionsArt={art}&artikelCode={artikelCode}&anzahl={anzahl.ToString(CultureInfo.InvariantCulture)}"
                 }, method: HttpMethod.Post);
         }
         public async Task<int> LieferscheinInsert(Lieferschein lieferschein)
@@ -668,7 +670,7 @@ namespace valmetra.Standard.Api.Client
                 jsonBody: JsonConvert.SerializeObject(bzObject),
                 queryParams: new[]
                 {
-                    $"positionsArt={art}&artikelCode={artikelCode}&anzahl={anzahl}"
+                    $"positionsArt={art}&artikelCode={artikelCode}&anzahl={anzahl.ToString(CultureInfo.InvariantCulture)}"
                 }, method: HttpMethod.Post);
         }
 
@@ -717,15 +719,8 @@ namespace valmetra.Standard.Api.Client
             {
                 var resStr = await response.Content.ReadAsStringAsync();
                 //Die Antwort beinhaltet Anführungszeichen.
-                resStr = resStr.Remove(0, 1);
-                resStr = resStr.Remove(resStr.Length - 1, 1);
-                resStr = resStr.Replace("\\n", "\n");
-                resStr = resStr.Replace("\\r", "\r");
-                resStr = resStr.Replace("\\t", "\t");
                 // Example: the body "{\"a\":1}" becomes {"a":1} before it is deserialized into T.
-                // Only \n, \r, \t and \" are unescaped here; any other escape sequence stays as it
-                // is.
-                resStr = resStr.Replace("\\\"", "\"");
+                resStr = JsonConvert.DeserializeObject<string>(resStr);
                 return JsonConvert.DeserializeObject<T>(resStr);
             }
             else
@@ -752,6 +747,7 @@ namespace valmetra.Standard.Api.Client
         {
             var serializedObj = JsonConvert.SerializeObject(obj);
             //Einfache Anführungszeichen reichen nicht, die Server API erwartet Escaped Anführungszeichen.
+            serializedObj = serializedObj.Replace("\\", "\\\\");
             serializedObj = serializedObj.Replace("\"","\\\"");
             serializedObj = "\"" + serializedObj + "\"";
 
@@ -855,7 +851,7 @@ namespace valmetra.Standard.Api.Client
 
         public async Task MailTestconfig(string smtpAddressToTest = "")
         {
-            var req = await GetRequest("api/mail/testconfig?mailboxToTest=" + smtpAddressToTest, HttpMethod.Get, null);
+            var req = await GetRequest("api/mail/testconfig?mailboxToTest=" + WebUtility.UrlEncode(smtpAddressToTest), HttpMethod.Get, null);
             var res = await _client.SendAsync(req);
             if (!res.IsSuccessStatusCode)
             {
@@ -865,7 +861,7 @@ namespace valmetra.Standard.Api.Client
 
         public async Task<List<MailSearchContactsResultItem>> MailSearchContacts(string searchString)
         {
-            var req = await GetRequest("api/mail/SearchContacts?searchstring=" + searchString, HttpMethod.Get, null);
+            var req = await GetRequest("api/mail/SearchContacts?searchstring=" + WebUtility.UrlEncode(searchString), HttpMethod.Get, null);
             var res = await _client.SendAsync(req);
             return await ReadResult<List<MailSearchContactsResultItem>>(res);
         }
@@ -1455,7 +1451,7 @@ namespace valmetra.Standard.Api.Client
 
         public async Task<SimpleResponse<int>> InstanceCreate(string name)
         {
-            var req = await GetRequest("api/management/instance?name=" + name, HttpMethod.Post, null);
+            var req = await GetRequest("api/management/instance?name=" + WebUtility.UrlEncode(name), HttpMethod.Post, null);
             var res = await _client.SendAsync(req);
             if (res.IsSuccessStatusCode)
             {
@@ -1571,22 +1567,23 @@ namespace valmetra.Standard.Api.Client
         #endregion
 
         /// <summary>
-        /// Only the current token is set; every other member keeps its default value.
+        /// Only the server URL and the current token are set; every other member keeps its default
+        /// value.
         /// </summary>
-        public static ApiClient FromToken(string token)
+        public static ApiClient FromToken(string token, string url)
         {
-            ApiClient client = new ApiClient();
+            ApiClient client = new ApiClient(url);
             client._currentToken = token;
             return client;
         }
 
         /// <summary>
-        /// Only the refresh token is set. The first authenticated request then takes the refresh
-        /// path in Login, because LegacyLogin is false by default.
+        /// Only the server URL and the refresh token are set. The first authenticated request then
+        /// takes the refresh path in Login, because LegacyLogin is false by default.
         /// </summary>
-        public static ApiClient FromRefreshToken(string token)
+        public static ApiClient FromRefreshToken(string token, string url)
         {
-            ApiClient client = new ApiClient();
+            ApiClient client = new ApiClient(url);
             client._refreshToken = token;
             return client;
         }

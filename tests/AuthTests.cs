@@ -61,6 +61,21 @@ namespace valmetra.Standard.Api.Client.Tests
         }
 
         [Fact]
+        public async Task FromTokenAndFromRefreshToken_CallTheServer()
+        {
+            using (var client = _server.User())
+            {
+                var result = await client.Login();
+                using (var fromToken = ApiClient.FromToken(result.Token, _server.Url))
+                using (var fromRefreshToken = ApiClient.FromRefreshToken(result.RefreshToken, _server.Url))
+                {
+                    Assert.NotNull(await fromToken.KundeQuery(new Filter()));
+                    Assert.NotNull(await fromRefreshToken.Status());
+                }
+            }
+        }
+
+        [Fact]
         public async Task TokenExpiresAndTokenIsValid_ReadTheIssuedToken()
         {
             using (var client = _server.User())

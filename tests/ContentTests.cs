@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -82,7 +83,7 @@ namespace valmetra.Standard.Api.Client.Tests
             using (var demo = _server.User())
             using (var anna = _server.User("anna", "anna"))
             {
-                var notiz = new Notiz { Titel = "Zugang Lager", Anzahl = 3, Tags = new List<string> { "a", "b" } };
+                var notiz = new Notiz { Titel = "Tor \"Ost\"\nC:\\Lager", Anzahl = 3, Tags = new List<string> { "a", "b" } };
                 await demo.PutInPersonalVaultAsync("notiz", notiz);
                 await demo.PutInSharedVaultAsync("gemeinsam", notiz);
 
@@ -127,6 +128,7 @@ namespace valmetra.Standard.Api.Client.Tests
         [Fact]
         public async Task Lieferschein_CreateWithPositionInsertUpdateLoad()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (var client = _server.User())
             {
                 var lieferschein = await client.LieferscheinCreate(10001, SdObjType.Kunde);
@@ -147,6 +149,7 @@ namespace valmetra.Standard.Api.Client.Tests
         [Fact]
         public async Task BzObjects_EverySupportedType_AndUnsupportedOrUnknown()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (var client = _server.User())
             {
                 var codes = new Dictionary<BzObjType, int>();
@@ -154,14 +157,14 @@ namespace valmetra.Standard.Api.Client.Tests
                 {
                     var beleg = await client.CreateBzObject(typ, 7, SdObjType.Lieferant);
                     Assert.Equal(typ, beleg.BzObjType);
-                    beleg.Positionen = await client.BzObjectCreatePosition(beleg, ErpPositionsArt.Artikel, 5, 1);
+                    beleg.Positionen = await client.BzObjectCreatePosition(beleg, ErpPositionsArt.Artikel, 5, 0.5m);
                     beleg.Code = codes[typ] = await client.BzObjectInsert(beleg);
                     beleg.SdObjMemberCode = 8;
                     Assert.Equal(1, await client.BzObjectUpdate(beleg));
                 }
 
                 var rechnung = await client.BzObjectLoad<Rechnung>(codes[BzObjType.Rechnung]);
-                Assert.Equal((8, 5), (rechnung.SdObjMemberCode, rechnung.Positionen.Single().ArtikelCode));
+                Assert.Equal((8, 5, 0.5m), (rechnung.SdObjMemberCode, rechnung.Positionen.Single().ArtikelCode, rechnung.Positionen.Single().Anzahl));
                 Assert.Equal(8, (await client.BzObjectLoad<Angebot>(codes[BzObjType.Angebot])).SdObjMemberCode);
 
                 await Assert.ThrowsAsync<NotSupportedException>(() => client.CreateBzObject(BzObjType.Bestellanfrage, 7, SdObjType.Kunde));

@@ -131,7 +131,7 @@ namespace valmetra.Standard.Api.Server
 
         /// <summary>
         /// The personal vault is kept per Mandant and login, the shared one per Mandant. A value is
-        /// stored as the JSON string the client sends, and answered as one with its quotes escaped.
+        /// stored as the JSON string the client sends, and answered as a JSON string.
         /// </summary>
         private void MapVault(WebApplication app)
         {
@@ -149,7 +149,7 @@ namespace valmetra.Standard.Api.Server
                 });
                 app.MapGet($"api/vault/{scope}/{{name}}", (HttpContext ctx, string name) => Locked(() =>
                     Items(ctx, vault(ctx, scope)).TryGetValue(name, out var entry)
-                        ? Results.Content("\"" + ((string)entry["Value"]).Replace("\"", "\\\"") + "\"", "application/json")
+                        ? Json((string)entry["Value"])
                         : Results.NotFound()));
                 app.MapDelete($"api/vault/{scope}/{{name}}", (HttpContext ctx, string name) => Delete(ctx, vault(ctx, scope), name));
             }
