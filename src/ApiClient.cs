@@ -1459,11 +1459,11 @@ namespace valmetra.Standard.Api.Client
             }
             else
             {
-                var id = new SimpleResponse<int>();
+                var result = new SimpleResponse<int>();
                 // Failures are reported inside the response object instead of as an exception.
                 // Message holds the status and the body.
-                id.Message = $"StatusCode: {res.StatusCode}. Body: {await res.Content.ReadAsStringAsync()}";
-                return id;
+                result.Message = $"StatusCode: {res.StatusCode}. Body: {await res.Content.ReadAsStringAsync()}";
+                return result;
             }
         }
 
