@@ -160,11 +160,11 @@ namespace valmetra.Standard.Api.Client
         /// </summary>
         public static DateTime? TokenExpires(string token)
         {
-            var newhandler = new JwtSecurityTokenHandler();
+            var handler = new JwtSecurityTokenHandler();
             // Returns null, not an exception, for an empty or unreadable token. Callers treat null
             // as "expired".
-            if (string.IsNullOrEmpty(token) || !newhandler.CanReadToken(token)) return null;
-            var jwttoken = newhandler.ReadJwtToken(token);
+            if (string.IsNullOrEmpty(token) || !handler.CanReadToken(token)) return null;
+            var jwttoken = handler.ReadJwtToken(token);
             if (jwttoken.Payload.Exp != null)
             {
                 // JWT exp counts seconds since the Unix epoch in UTC. The result has Kind
