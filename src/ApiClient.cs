@@ -179,7 +179,7 @@ namespace valmetra.Standard.Api.Client
         /// <summary>
         /// API-Login
         /// </summary>
-        /// <returns>🗸 Bei null ist bei der Anmeldung ein Fehler aufgetreten</returns>
+        /// <returns>Bei null ist bei der Anmeldung ein Fehler aufgetreten</returns>
         public async Task<AuthResult> Login()
         {
             AuthResult result = null;
